@@ -1,0 +1,1 @@
+namespace InstallerDB { public enum Activity { Setup_Install, Setup_Upgrade, Setup_Uninstall, Unknown } }
