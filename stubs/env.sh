@@ -1,0 +1,7 @@
+# Stand-in for the environment that Windows gives the tool set. The README's commands, .ci/run and
+# the tests source it from the checkout's root: `. stubs/env.sh`.
+COMMONDB_ROOT=$(cd "$(dirname "${BASH_SOURCE[0]:-$0}")/.." && pwd)
+# Lets the code's backslash paths (%IMPACT360DATADIR%\Logs\CommonDB, Databases\CommonDB\...) work.
+export MONO_IOMAP=all
+export IMPACT360DATADIR="${IMPACT360DATADIR:-$COMMONDB_ROOT/run/data}"
+export XUNIT_CONSOLE="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
