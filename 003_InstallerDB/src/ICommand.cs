@@ -5,7 +5,7 @@ namespace InstallerDB
     public interface ICommand
     {
         void Register(IDictionary<string, ICommand> extensions);
-        (int, string) Run(ParamArgs paramArgs);
+        (int exitCode, string misc) Run(ParamArgs paramArgs);
 
         /// <summary>
         /// Set by Run to ask the caller for another attempt, with RetryReason explaining why.

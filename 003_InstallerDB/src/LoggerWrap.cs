@@ -49,7 +49,7 @@ namespace InstallerDB
         /// Replaces the current instance without taking syncRoot, so it should run before any other
         /// thread touches Instance.
         /// </summary>
-        public static LoggerWrap CustomInstance(bool UseSyravexSDK, string LogPath)
+        public static LoggerWrap CustomInstance(bool UseSyravexSDK, string LogPath = null)
         {
             instance = new LoggerWrap(UseSyravexSDK, LogPath);
             return instance;

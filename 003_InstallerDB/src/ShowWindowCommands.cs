@@ -1,0 +1,1 @@
+namespace InstallerDB { public enum ShowWindowCommands { Hide = 0 } }
