@@ -170,12 +170,12 @@ namespace DatabasePostRecovery
                 if (MaxEvalIDEOF > MaxEvalIDFOE)
                 {
                     iMaxEvalID = MaxEvalIDEOF;
-                    Logger.Instance.addLine("Max eval_id (" + MaxEvalIDFOE.ToString() + ") of centralDWH.dbo.Flags_on_eval table used as MAX eval_id.");
+                    Logger.Instance.addLine("Max eval_id (" + MaxEvalIDEOF.ToString() + ") of centralDWH.dbo.Evals_on_form table used as MAX eval_id.");
                 }
                 else
                 {
                     iMaxEvalID = MaxEvalIDFOE;
-                    Logger.Instance.addLine("Max eval_id of centralDWH.dbo.Evals_on_form table used as Max eval_id.");
+                    Logger.Instance.addLine("Max eval_id of centralDWH.dbo.Flags_on_eval table used as Max eval_id.");
                 }
                 
                 CentralAppCommandConnection.CommandText = "SELECT ISNULL(MAX(score_id),0) FROM Centralapp.dbo.MOverallScore with(nolock);";
