@@ -8,3 +8,8 @@ export XUNIT_CONSOLE="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.cons
 # Integrated Security under Mono asks GSSAPI (Debian's gss-ntlmssp), which takes its account from
 # this file; the SQL Server stand-in accepts every login.
 export NTLM_USER_FILE="${NTLM_USER_FILE:-$COMMONDB_ROOT/stubs/ntlm_user}"
+export PROCESSOR_ARCHITECTURE=AMD64
+# The Mono registry, where InstallerDB keeps its database properties (HKLM\SOFTWARE\Syravex\...).
+export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$COMMONDB_ROOT/run/registry}"
+# The Windows API stand-in (libadvapi32.so, libkernel32.so, libuser32.so) is built into bin/.
+export LD_LIBRARY_PATH="$COMMONDB_ROOT/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"

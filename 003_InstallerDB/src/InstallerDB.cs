@@ -855,7 +855,7 @@ namespace InstallerDB
                     if (Common.Compare(CurrentScriptVersion, MinRangeVersion) <= 0)
                     { continue; }
 
-                    if (Common.Compare(CurrentScriptVersion, MaxRangeVersion) > 1)
+                    if (Common.Compare(CurrentScriptVersion, MaxRangeVersion) > 0)
                     { continue; }
                 }
                 else
@@ -865,7 +865,7 @@ namespace InstallerDB
                     if (Common.Compare(CurrentScriptVersion, MinRangeVersion) <= 0)
                     { continue; }
 
-                    if (Common.Compare(CurrentScriptVersion, MaxRangeVersion) > 1)
+                    if (Common.Compare(CurrentScriptVersion, MaxRangeVersion) > 0)
                     { continue; }
                 }
 
