@@ -13,3 +13,5 @@ export PROCESSOR_ARCHITECTURE=AMD64
 export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$COMMONDB_ROOT/run/registry}"
 # The Windows API stand-in (libadvapi32.so, libkernel32.so, libuser32.so) is built into bin/.
 export LD_LIBRARY_PATH="$COMMONDB_ROOT/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+# The regedit stand-in that .reg steps call is bin/regedit.
+export PATH="$COMMONDB_ROOT/bin:$PATH"

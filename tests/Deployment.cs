@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -25,7 +26,7 @@ namespace Tests
         {
             Database = database;
             Directory.CreateDirectory(BinDir);
-            foreach (var file in Directory.GetFiles(Mono.BinDir).Where(f => new[] { ".dll", ".exe", ".config", ".xsd", ".so" }.Contains(Path.GetExtension(f))))
+            foreach (var file in Directory.GetFiles(Mono.BinDir).Where(f => new[] { ".dll", ".exe", ".config", ".xsd", ".so" }.Contains(Path.GetExtension(f)) || Path.GetFileName(f) == "regedit"))
                 File.Copy(file, Path.Combine(BinDir, Path.GetFileName(file)));
             File.WriteAllText(Path.Combine(Root, "ntlm_user"), "WORKGROUP:nobody:secret\n");
         }
@@ -59,17 +60,24 @@ namespace Tests
                 ["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry"),
                 ["NTLM_USER_FILE"] = Path.Combine(Root, "ntlm_user"),
                 ["PROCESSOR_ARCHITECTURE"] = "AMD64",
-                ["LD_LIBRARY_PATH"] = BinDir
+                ["LD_LIBRARY_PATH"] = BinDir,
+                ["PATH"] = BinDir + ":" + Environment.GetEnvironmentVariable("PATH")
             });
         }
 
         /// <summary>
-        /// A stored database property, read from the Mono registry's file; null when missing.
+        /// A value under HKLM\SOFTWARE\&lt;key&gt; (by default the database's properties), read
+        /// from the Mono registry's file; null when missing.
         /// </summary>
-        public string Property(string name)
+        public string Property(string name, string key = null)
         {
-            var file = Path.Combine(Root, "registry", "LocalMachine", "software", "syravex", "databases", Database.ToLowerInvariant(), "values.xml");
+            var file = Path.Combine(Root, "registry", "LocalMachine", "software", key ?? $"syravex/databases/{Database.ToLowerInvariant()}", "values.xml");
             return File.Exists(file) ? XDocument.Load(file).Root.Elements("value").FirstOrDefault(v => (string)v.Attribute("name") == name)?.Value : null;
+        }
+
+        public static void Chmod(string mode, string path)
+        {
+            Process.Start("chmod", $"{mode} \"{path}\"").WaitForExit();
         }
 
         public object Query(string sql)

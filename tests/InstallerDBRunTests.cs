@@ -135,7 +135,32 @@ CREATE TABLE dbo.Variables (name NVARCHAR(50), value NVARCHAR(200))
         }
 
         [Fact]
-        public void FailingScriptNamesItsSqlErrorAndWritesItsLog()
+        public void RegAndExecutableStepsRunAsTheLoggedOnAccount()
+        {
+            using (var deployment = new Deployment("StepsDb"))
+            {
+                var shared = Directory.CreateDirectory(Path.Combine(deployment.Root, "shared")).FullName;
+                Directory.CreateDirectory(Path.Combine(deployment.Root, "registry", "LocalMachine", "software"));
+                Deployment.Chmod("777", shared);
+                Deployment.Chmod("-R 777", Path.Combine(deployment.Root, "registry"));
+                var arguments = Path.Combine(shared, "arguments.txt");
+                deployment.Script("settings.reg", "Windows Registry Editor Version 5.00\r\n\r\n[HKEY_LOCAL_MACHINE\\SOFTWARE\\Syravex\\StepsDb]\r\n\"Mode\"=\"steps\"\r\n\"Count\"=dword:0000000a\r\n");
+                Deployment.Chmod("+x", deployment.Script("step.cmd", "#!/bin/sh\n{ id -un; printf '%s\\n' \"$@\"; } > \"$1\"\n"));
+                deployment.Sequence(Step("1.0.0.0001", deployment.Script("install.sql", CreateDatabase), "master")
+                    + Step("1.0.0.0002", "../Scripts/settings.reg", variables: "")
+                    + Step("1.0.0.0003", "../Scripts/step.cmd", variables: $"<variable name='Out' value='{arguments}' /><variable name='Database' /><variable name='Note' value='two words' />"));
+
+                var (exitCode, output) = deployment.Run(deployment.Dirs);
+
+                Assert.True(exitCode == 0, output);
+                Assert.Equal("steps", deployment.Property("Mode", "syravex/stepsdb"));
+                Assert.Equal("10", deployment.Property("Count", "syravex/stepsdb"));
+                Assert.Equal(new[] { "nobody", arguments, "StepsDb", "two words" }, File.ReadAllLines(arguments));
+            }
+        }
+
+        [Fact]
+        public void FailingStepsNameTheirErrorCodes()
         {
             using (var deployment = new Deployment("FailingDb"))
             {
@@ -148,6 +173,16 @@ CREATE TABLE dbo.Variables (name NVARCHAR(50), value NVARCHAR(200))
                 Assert.Contains("InstallException", output);
                 Assert.Contains("error code = 208", output);
                 Assert.Contains("Invalid object name 'NoSuchTable'", File.ReadAllText(script + ".log"));
+            }
+            using (var deployment = new Deployment("FailingStepDb"))
+            {
+                Deployment.Chmod("+x", deployment.Script("step.cmd", "#!/bin/sh\nexit 3\n"));
+                deployment.Sequence(Step("1.0.0.0001", "../Scripts/step.cmd", variables: ""));
+
+                var (exitCode, output) = deployment.Run(deployment.Dirs);
+
+                Assert.Equal(1, exitCode);
+                Assert.Contains("error code = 3", output);
             }
         }
     }

@@ -1,7 +1,10 @@
 using System;
 using System.Collections;
 using System.Configuration.Install;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using InstallerDB;
 using Xunit;
 
@@ -74,6 +77,53 @@ namespace Tests
             var message = Install(("DATABASE", "ParamDb"), ("DATADIR", Path.Combine(root, "dataDir")), ("LOGDIR", Path.Combine(root, "logDir")), ("INSTALLATIONSEQUENCEXMLFILE", sequence));
             Assert.Contains("Did not pass validation", message);
             Assert.Contains("version", message);
+        }
+
+        [Fact]
+        public void LoginFormDialogLogsOnOrSaysSoAndStaysOpen()
+        {
+            var id = Process.Start(new ProcessStartInfo("id", "-u nobody") { UseShellExecute = false, RedirectStandardOutput = true });
+            var nobody = long.Parse(id.StandardOutput.ReadToEnd().Trim());
+            var stayedOpen = false;
+            using (var dialog = new LoginFormDialog())
+            {
+                dialog.Shown += (sender, e) =>
+                {
+                    dialog.Domain = "WORKGROUP";
+                    dialog.UserName = "no_such_account";
+                    dialog.Password = "secret";
+                    ((Button)dialog.AcceptButton).PerformClick();
+                    stayedOpen = dialog.Visible && dialog.DialogResult == DialogResult.None && dialog.UserToken == IntPtr.Zero;
+                    dialog.UserName = "nobody";
+                    ((Button)dialog.AcceptButton).PerformClick();
+                };
+
+                Assert.Equal(DialogResult.OK, dialog.ShowDialog());
+                Assert.True(stayedOpen);
+                Assert.Equal(nobody, dialog.UserToken.ToInt64());
+            }
+        }
+
+        [Fact]
+        public void CancelledLoginLeavesNoTokenAndTheInstallFails()
+        {
+            var sequence = Path.Combine(root, "login.xml");
+            File.WriteAllText(sequence, "<Installation_Sequence xmlns='Installation_Sequence_Schema' version='SELECT 1'><Setup_Install><script version='1.0.0.0001' file_path='a.sql' /></Setup_Install></Installation_Sequence>");
+            EventHandler cancel = (sender, e) =>
+            {
+                foreach (var dialog in Application.OpenForms.OfType<LoginFormDialog>().ToList())
+                    ((Button)dialog.CancelButton).PerformClick();
+            };
+            Application.Idle += cancel;
+            try
+            {
+                var message = Install(("DATABASE", "LoginDb"), ("DATADIR", Path.Combine(root, "dataDir")), ("LOGDIR", Path.Combine(root, "logDir")), ("INSTALLATIONSEQUENCEXMLFILE", sequence));
+                Assert.Contains("Incorrect user token received", message);
+            }
+            finally
+            {
+                Application.Idle -= cancel;
+            }
         }
     }
 }

@@ -1,9 +1,19 @@
 /* Stand-in for the Windows API that InstallerDB's Common declares from advapi32.dll. A token is
  * the local account's uid; sign-in is not rebuilt, so LogonUser checks no password. */
 #include <pwd.h>
+#include <grp.h>
 #include <stdint.h>
-#include <errno.h>
 #include <stddef.h>
+#include <errno.h>
+#include <unistd.h>
+
+typedef struct
+{
+    intptr_t hProcess;
+    intptr_t hThread;
+    int dwProcessId;
+    int dwThreadId;
+} PROCESS_INFORMATION;
 
 int LogonUser(const char *user, const char *domain, const char *password, int type, int provider, intptr_t *token)
 {
@@ -21,5 +31,26 @@ int LogonUser(const char *user, const char *domain, const char *password, int ty
 int DuplicateTokenEx(intptr_t token, unsigned access, void *attributes, int level, int type, intptr_t *duplicate)
 {
     *duplicate = token;
+    return 1;
+}
+
+/* Runs the command line with /bin/sh -c in the given folder, as the token's account. The
+ * process handle is its pid. */
+int CreateProcessAsUser(intptr_t token, const char *application, const char *commandLine, void *processAttributes, void *threadAttributes, int inheritHandles, unsigned flags, void *environment, const char *directory, void *startupInfo, PROCESS_INFORMATION *information)
+{
+    struct passwd *account = getpwuid((uid_t)token);
+    gid_t group = account != NULL ? account->pw_gid : (gid_t)token;
+    pid_t pid = fork();
+    if (pid < 0)
+        return 0;
+    if (pid == 0)
+    {
+        if ((directory != NULL && chdir(directory) != 0) || setgroups(0, NULL) != 0 || setgid(group) != 0 || setuid((uid_t)token) != 0)
+            _exit(127);
+        execl("/bin/sh", "sh", "-c", commandLine, (char *)NULL);
+        _exit(127);
+    }
+    information->hProcess = information->hThread = pid;
+    information->dwProcessId = information->dwThreadId = pid;
     return 1;
 }
