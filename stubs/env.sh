@@ -4,7 +4,7 @@ COMMONDB_ROOT=$(cd "$(dirname "${BASH_SOURCE[0]:-$0}")/.." && pwd)
 # Lets the code's backslash paths (%IMPACT360DATADIR%\Logs\CommonDB, Databases\CommonDB\...) work.
 export MONO_IOMAP=all
 export IMPACT360DATADIR="${IMPACT360DATADIR:-$COMMONDB_ROOT/run/data}"
-export XUNIT_CONSOLE="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+export XUNIT_CONSOLE="$(dotnet nuget locals global-packages --list | sed -n 's/^global-packages: //p')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 # Integrated Security under Mono asks GSSAPI (Debian's gss-ntlmssp), which takes its account from
 # this file; the SQL Server stand-in accepts every login.
 export NTLM_USER_FILE="${NTLM_USER_FILE:-$COMMONDB_ROOT/stubs/ntlm_user}"

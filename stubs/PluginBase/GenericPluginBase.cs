@@ -8,12 +8,6 @@ namespace Syravex.Impact.Databases.Plugins
 {
     public abstract class GenericPluginBase
     {
-        #region Properties
-
-        protected XmlDocument Configuration { get; private set; }
-
-        #endregion
-
         #region Methods
 
         /// <summary>
@@ -22,9 +16,7 @@ namespace Syravex.Impact.Databases.Plugins
         /// </summary>
         protected void ReadConfiguration(string path)
         {
-            var document = new XmlDocument();
-            document.Load(Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), path));
-            Configuration = document;
+            new XmlDocument().Load(Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), path));
         }
 
         public void Distribute(List<string> modifiedRoles, XmlDocument fullConfig, XmlDocument diffConfig)

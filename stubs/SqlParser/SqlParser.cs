@@ -1,5 +1,5 @@
 // Stand-in for Microsoft.SqlServer.Management.SqlParser, which NuGet does not serve. It holds only
-// the members that TSQLCommand calls and hands the parse on to ScriptDom's T-SQL parser.
+// the members that TSQLCommand calls and hands the parse on to ScriptDom's T-SQL parser and tokenizer.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -60,15 +60,25 @@ namespace Microsoft.SqlServer.Management.SqlParser.Parser
     public static class Parser
     {
         /// <summary>
-        /// Splits the text into its batches (separated by GO) and reports the syntax errors found.
+        /// Splits the text into its batches at the GO separators, whether or not they parse, and
+        /// reports the syntax errors found.
         /// </summary>
         public static ParseResult Parse(string sql, ParseOptions options)
         {
-            var script = new TSql160Parser(options.IsQuotedIdentifierSet).Parse(new StringReader(sql), out IList<ParseError> errors) as TSqlScript;
+            var parser = new TSql160Parser(options.IsQuotedIdentifierSet);
+            parser.Parse(new StringReader(sql), out IList<ParseError> errors);
+            var batches = new List<Batch>();
+            var start = 0;
+            foreach (var separator in parser.GetTokenStream(new StringReader(sql), out _).Where(t => t.TokenType == TSqlTokenType.Go || t.TokenType == TSqlTokenType.EndOfFile))
+            {
+                var text = sql.Substring(start, separator.Offset - start).Trim();
+                if (text.Length > 0) batches.Add(new Batch { Sql = text });
+                start = separator.Offset + (separator.Text ?? string.Empty).Length;
+            }
             return new ParseResult
             {
                 Errors = errors.Select(e => new Error { Type = ErrorType.SyntaxError, Message = e.Message, Start = new Location { LineNumber = e.Line, ColumnNumber = e.Column, Offset = e.Offset } }).ToList(),
-                Script = new Script { Batches = (script?.Batches ?? new List<TSqlBatch>()).Select(b => new Batch { Sql = sql.Substring(b.StartOffset, b.FragmentLength) }).ToList() }
+                Script = new Script { Batches = batches }
             };
         }
     }
