@@ -140,9 +140,7 @@ CREATE TABLE dbo.Variables (name NVARCHAR(50), value NVARCHAR(200))
             using (var deployment = new Deployment("StepsDb"))
             {
                 var shared = Directory.CreateDirectory(Path.Combine(deployment.Root, "shared")).FullName;
-                Directory.CreateDirectory(Path.Combine(deployment.Root, "registry", "LocalMachine", "software"));
                 Deployment.Chmod("777", shared);
-                Deployment.Chmod("-R 777", Path.Combine(deployment.Root, "registry"));
                 var arguments = Path.Combine(shared, "arguments.txt");
                 deployment.Script("settings.reg", "Windows Registry Editor Version 5.00\r\n\r\n[HKEY_LOCAL_MACHINE\\SOFTWARE\\Syravex\\StepsDb]\r\n\"Mode\"=\"steps\"\r\n\"Count\"=dword:0000000a\r\n");
                 Deployment.Chmod("+x", deployment.Script("step.cmd", "#!/bin/sh\n{ id -un; printf '%s\\n' \"$@\"; } > \"$1\"\n"));

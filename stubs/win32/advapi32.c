@@ -5,6 +5,9 @@
 #include <stdint.h>
 #include <stddef.h>
 #include <errno.h>
+#include <ftw.h>
+#include <stdlib.h>
+#include <sys/stat.h>
 #include <unistd.h>
 
 typedef struct
@@ -34,13 +37,23 @@ int DuplicateTokenEx(intptr_t token, unsigned access, void *attributes, int leve
     return 1;
 }
 
+static int OpenToEveryAccount(const char *path, const struct stat *status, int type)
+{
+    chmod(path, status->st_mode | (type == FTW_D ? 0777 : 0666));
+    return 0;
+}
+
 /* Runs the command line with /bin/sh -c in the given folder, as the token's account. The
- * process handle is its pid. */
+ * process handle is its pid. Windows lets the installing administrator write HKLM, so the Mono
+ * registry (MONO_REGISTRY_PATH) is first opened to every account. */
 int CreateProcessAsUser(intptr_t token, const char *application, const char *commandLine, void *processAttributes, void *threadAttributes, int inheritHandles, unsigned flags, void *environment, const char *directory, void *startupInfo, PROCESS_INFORMATION *information)
 {
     struct passwd *account = getpwuid((uid_t)token);
     gid_t group = account != NULL ? account->pw_gid : (gid_t)token;
-    pid_t pid = fork();
+    pid_t pid;
+    if (getenv("MONO_REGISTRY_PATH") != NULL)
+        ftw(getenv("MONO_REGISTRY_PATH"), OpenToEveryAccount, 16);
+    pid = fork();
     if (pid < 0)
         return 0;
     if (pid == 0)
