@@ -14,7 +14,7 @@ namespace InstallerDB
         private readonly TextBox domainBox = new TextBox { Left = 90, Top = 12, Width = 200 };
         private readonly TextBox userNameBox = new TextBox { Left = 90, Top = 40, Width = 200 };
         private readonly TextBox passwordBox = new TextBox { Left = 90, Top = 68, Width = 200, UseSystemPasswordChar = true };
-        private readonly Label messageLabel = new Label { Left = 12, Top = 96, Width = 280 };
+        private readonly Label messageLabel = new Label { Left = 12, Top = 94, Width = 280, Height = 28 };
 
         public string Domain { get => domainBox.Text; set => domainBox.Text = value; }
         public string UserName { get => userNameBox.Text; set => userNameBox.Text = value; }
