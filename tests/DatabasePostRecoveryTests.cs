@@ -122,7 +122,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ServerErrorIsLoggedAndExitCodeStaysZero()
+        public void ServerErrorIsLoggedAndExitsMinusOne()
         {
             int port;
             using (var server = new SqlServerStandIn())
@@ -130,7 +130,7 @@ namespace Tests
 
             var (exitCode, _, log) = Recover($"CENTRALAPP nohost nohost localhost,{port} localhost,{port}");
 
-            Assert.Equal(0, exitCode);
+            Assert.Equal(255, exitCode);
             Assert.Contains("Error: System.Data.SqlClient.SqlException", log);
             Assert.DoesNotContain("finished successfully", log);
         }

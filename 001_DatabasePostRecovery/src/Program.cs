@@ -10,7 +10,7 @@ namespace DatabasePostRecovery
         /// <summary>
         /// Expects five arguments in this order: database name, then the LocalContact,
         /// CentralContact, CentralApp and CentralDWH servers. Exceptions are logged here and not
-        /// rethrown. Only a wrong argument count sets a non-zero exit code.
+        /// rethrown. A wrong argument count or an exception sets the exit code -1.
         /// </summary>
         static void Main(string[] args)
         {
@@ -120,6 +120,7 @@ namespace DatabasePostRecovery
                 {
                     Logger.Instance.addLine(": " + ex.ToString());
                 }
+                Environment.ExitCode = -1;
             }
             finally
             {
