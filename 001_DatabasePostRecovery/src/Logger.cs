@@ -78,6 +78,8 @@ namespace DatabasePostRecovery
             if (sw != null)
             {
                 sw.Close();
+                // Later lines reach the console only.
+                sw = null;
             }
         }
     }
