@@ -36,7 +36,7 @@ CREATE TABLE dbo.Variables (name NVARCHAR(50), value NVARCHAR(200))
             using (var deployment = new Deployment("FreshDb"))
             {
                 var variables = "<variable name='Database' /><variable name='Owner' value='UserName' /><variable name='Impact360SoftwareDir' default='no software dir' /><variable name='Note' value='as written' />";
-                deployment.Sequence(Step("1.0.0.0001", deployment.Script("install.sql", CreateDatabase + "INSERT INTO dbo.Variables VALUES ('Owner', '$(Owner)'), ('SoftwareDir', '$(Impact360SoftwareDir)'), ('Note', '$(Note)')"), "master", variables));
+                deployment.Sequence(Step("1.0.0.0001", deployment.Script("install.sql", CreateDatabase + "INSERT INTO dbo.Variables VALUES ('Owner', '$(Owner)'), ('SoftwareDir', '$(Impact360SoftwareDir)'), ('Note', '$(Note)')\nGO\nINSERT INTO dbo.Variables VALUES ('Twice', '')\nGO\nINSERT INTO dbo.Variables VALUES ('Twice', '')"), "master", variables));
 
                 var (exitCode, output) = deployment.Run(deployment.Dirs);
 
@@ -45,6 +45,7 @@ CREATE TABLE dbo.Variables (name NVARCHAR(50), value NVARCHAR(200))
                 Assert.Equal("nobody", deployment.Query("SELECT value FROM dbo.Variables WHERE name = 'Owner'"));
                 Assert.Equal("no software dir", deployment.Query("SELECT value FROM dbo.Variables WHERE name = 'SoftwareDir'"));
                 Assert.Equal("as written", deployment.Query("SELECT value FROM dbo.Variables WHERE name = 'Note'"));
+                Assert.Equal(2L, deployment.Query("SELECT COUNT(*) FROM dbo.Variables WHERE name = 'Twice'"));
                 Assert.Equal(deployment.Folder, deployment.Property("Path"));
                 Assert.Equal(deployment.Folder + "/Data", deployment.Property("FreshDb_DataDir"));
                 Assert.Equal(deployment.Folder + "/Log", deployment.Property("FreshDb_LogDir"));

@@ -130,9 +130,9 @@ namespace InstallerDB
                                                             error.Start.Offset));
                         }
 
-                        // Union removes duplicates, so a batch whose text equals the prefix or an
-                        // earlier batch runs only once, and empty batches are skipped.
-                        var sqlCommandQueue = new Queue<string>(new[] { _defaultPrefix }.Union(parsedSql.Script.Batches.Where(c=> 0 < c.Length).Select(s => s.Sql)));
+                        // The prefix runs first, then every batch in order, repeated ones too;
+                        // empty batches are skipped.
+                        var sqlCommandQueue = new Queue<string>(new[] { _defaultPrefix }.Concat(parsedSql.Script.Batches.Where(c=> 0 < c.Length).Select(s => s.Sql)));
 
                         while (sqlCommandQueue.Count > 0)
                         {
