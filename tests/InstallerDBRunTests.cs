@@ -118,7 +118,7 @@ CREATE TABLE dbo.Variables (name NVARCHAR(50), value NVARCHAR(200))
         }
 
         [Fact]
-        public void CredentialsComeFromTheSecuredContentAndTheSdkLogClientPrints()
+        public void CredentialsComeFromTheSecuredContentAndLoggingGoesOnWithoutTheSdkOrTheLogFolder()
         {
             using (var deployment = new Deployment("SdkDb"))
             {
@@ -131,6 +131,28 @@ CREATE TABLE dbo.Variables (name NVARCHAR(50), value NVARCHAR(200))
                 Assert.True(exitCode == 0, output);
                 Assert.Contains("UltraDatabases [Informational] USER parameter is extracted from Framework SDK [nobody]", output);
                 Assert.Contains("[Noncritical] Could not obtain \"DatabaseUserName\" key", output);
+                Assert.Equal("1.0.0.0001", deployment.Query("SELECT version FROM dbo.DbVersion"));
+            }
+            using (var deployment = new Deployment("NoSdkDb"))
+            {
+                File.Delete(Path.Combine(deployment.Folder, "bin", "Syravex.SDK.dll"));
+                deployment.Sequence(Step("1.0.0.0001", deployment.Script("install.sql", CreateDatabase), "master"));
+
+                var (exitCode, output) = deployment.Run(deployment.Dirs + " /USEVRNTSDK=true");
+
+                Assert.True(exitCode == 0, output);
+                var summary = File.ReadAllText(Path.Combine(deployment.DataDir, "Logs", "NoSdkDb", "Summary.log"));
+                Assert.Contains("Error occured while logger initialization...", summary);
+                Assert.Contains("Install of NoSdkDb finished.", summary);
+            }
+            using (var deployment = new Deployment("NoLogFolderDb"))
+            {
+                File.WriteAllText(deployment.DataDir, "not a folder");
+                deployment.Sequence(Step("1.0.0.0001", deployment.Script("install.sql", CreateDatabase), "master"));
+
+                var (exitCode, output) = deployment.Run(deployment.Dirs);
+
+                Assert.True(exitCode == 0, output);
                 Assert.Equal("1.0.0.0001", deployment.Query("SELECT version FROM dbo.DbVersion"));
             }
         }

@@ -47,20 +47,19 @@ namespace InstallerDB
         private static readonly object syncRoot = new object();
         /// <summary>
         /// Replaces the current instance without taking syncRoot, so it should run before any other
-        /// thread touches Instance.
+        /// thread touches Instance. The earlier instance's Summary.log is closed first.
         /// </summary>
         public static LoggerWrap CustomInstance(bool UseSyravexSDK, string LogPath = null)
         {
+            writer?.Close();
             instance = new LoggerWrap(UseSyravexSDK, LogPath);
             return instance;
         }
         /// <summary>
-        /// Chains to the two-argument constructor, which already calls Initialize, so Initialize
-        /// runs twice and the second File.CreateText reopens Summary.log.
+        /// Chains to the two-argument constructor, which calls Initialize.
         /// </summary>
         private LoggerWrap() : this(true, null)
         {
-            Initialize();
         }
         private LoggerWrap(bool UseSyravexSDK, string LogPath)
         {
@@ -81,9 +80,9 @@ namespace InstallerDB
         #region Methods
         public static void CriticalMsg(Exception ex, string Message)
         {
-            // Instance.client stays null when LogClient construction threw, so this access then
-            // throws NullReferenceException.
-            if (Instance.UseSyravexSDK && Instance.client.printException != null)
+            // Instance.client stays null when LogClient construction threw; the message then goes
+            // to the file only.
+            if (Instance.UseSyravexSDK && Instance.client?.printException != null)
             {
                 Instance.client.printException.Invoke(LogCategory, LogClient.EnumSeverity.Critical, ex, Message);
             }
@@ -91,12 +90,12 @@ namespace InstallerDB
             // not be created.
             if (writer != null && writer.BaseStream != null) // Exceptioncheck
             {
-                writer.WriteLine(string.Format("{0}:\r\n{1}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Message));
+                writer.WriteLine(string.Format("{0}:\r\n{1}\r\n{2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Message, ex));
             }
         }
         public static void CriticalMsg(string Message)
         {
-            if (Instance.UseSyravexSDK && Instance.client.print != null)
+            if (Instance.UseSyravexSDK && Instance.client?.print != null)
             {
                 Instance.client.print.Invoke(LogCategory, LogClient.EnumSeverity.Critical, Message);
             }
@@ -107,7 +106,7 @@ namespace InstallerDB
         }
         public static void InformationalMsg(string Message, params object[] args)
         {
-            if (Instance.UseSyravexSDK && Instance.client.print != null)
+            if (Instance.UseSyravexSDK && Instance.client?.print != null)
             {
                 Instance.client.print.Invoke(LogCategory, LogClient.EnumSeverity.Informational, Message, args);
             }
@@ -120,7 +119,7 @@ namespace InstallerDB
         }
         public static void NoncriticalMsg(string Message, params object[] args)
         {
-            if (Instance.UseSyravexSDK && Instance.client.print != null)
+            if (Instance.UseSyravexSDK && Instance.client?.print != null)
             {
                 Instance.client.print.Invoke(LogCategory, LogClient.EnumSeverity.Noncritical, Message, args);
             }
@@ -131,7 +130,7 @@ namespace InstallerDB
         }
         public static void VerboseMsg(string Message, params object[] args)
         {
-            if (Instance.UseSyravexSDK && Instance.client.print != null)
+            if (Instance.UseSyravexSDK && Instance.client?.print != null)
             {
                 Instance.client.print.Invoke(LogCategory, LogClient.EnumSeverity.Verbose, Message, args);
             }
@@ -173,10 +172,11 @@ namespace InstallerDB
         }
         public void Dispose()
         {
-            // Dispose can run only once; a second call writes to a closed writer and throws.
-            writer.WriteLine("Finalizing...");
-            writer.Flush();
-            writer.Close();
+            // Dispose can run only once; a second call writes to a closed writer and throws. The
+            // writer is null when the log folder could not be created.
+            writer?.WriteLine("Finalizing...");
+            writer?.Flush();
+            writer?.Close();
         }
         private static StreamWriter writer;
         #endregion
