@@ -1011,11 +1011,13 @@ namespace InstallerDB
                         catch (Win32Exception e)
                         {
                             // Native error 5 is access denied. It is rethrown with the account
-                            // name so the log shows which user lacked rights.
+                            // name so the log shows which user lacked rights; any other error is
+                            // rethrown as it is.
                             if (e.NativeErrorCode == 5)
                             {
                                 throw new Win32Exception(string.Format(@"Access denied. Not enough access privileges for the user ""{0}\{1}""", Domain, UserName));
                             }
+                            throw;
                         }
                     }
                     else
