@@ -44,10 +44,12 @@ namespace InstallerDB
         [PermissionSetAttribute(SecurityAction.Demand, Name = "FullTrust")]
         private void Impersonate()
         {
-            WindowsIdentity identidade = new WindowsIdentity(_tokenHandle);
-            // Only the calling thread switches to the account, so Undo and Dispose belong on this
-            // same thread.
-            _impersonatedUser = identidade.Impersonate();
+            using (WindowsIdentity identidade = new WindowsIdentity(_tokenHandle))
+            {
+                // Only the calling thread switches to the account, so Undo and Dispose belong on
+                // this same thread.
+                _impersonatedUser = identidade.Impersonate();
+            }
         }
         /// <summary>
         /// Finishes the user impersonate mode

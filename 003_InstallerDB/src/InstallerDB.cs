@@ -565,14 +565,14 @@ namespace InstallerDB
 
                 // When Database differs from ParentDatabase, the name of the folder above
                 // CurrentDir is swapped for Database. For example, CurrentDir "C:\P\Main\Scripts"
-                // with Database "Sub" gives InstallDir "C:\P\Sub". String.Replace swaps every
-                // occurrence of the name in the path, not just the last folder.
+                // with Database "Sub" gives InstallDir "C:\P\Sub". Only that folder's own name is
+                // swapped, not the same text elsewhere in the path.
                 string installedSourceFolderName = (Database == ParentDatabase) ? ParentDatabase : new DirectoryInfo(Directory.GetParent(CurrentDir).FullName).Name;
-                InstallDir = Directory.GetParent(CurrentDir).FullName.Replace(installedSourceFolderName, Database);
+                InstallDir = Path.Combine(Directory.GetParent(CurrentDir).Parent.FullName, Directory.GetParent(CurrentDir).Name.Replace(installedSourceFolderName, Database));
 
                 // Script paths in the sequence file can be relative, so they resolve against the
                 // database's own folder from here on.
-                Directory.SetCurrentDirectory(CurrentDir.Replace(installedSourceFolderName, Database));
+                Directory.SetCurrentDirectory(Path.Combine(InstallDir, Path.GetFileName(CurrentDir)));
 
                 LoggerWrap.VerboseMsg(@"Current directory: ""{0}""", Directory.GetCurrentDirectory());
 
@@ -683,7 +683,7 @@ namespace InstallerDB
                 // Int32.Parse throws on an empty or missing value. The outer catch turns that into
                 // an InstallException.
                 ReferenceCounter = Int32.Parse(Common.GetDBProperty(Database, "ReferenceCounter"));
-                SqlServerInstanceName = Common.GetDBProperty(ParentDatabase, "SqlServerInstanceName");
+                SetSqlInstanceName(Common.GetDBProperty(ParentDatabase, "SqlServerInstanceName"), "SqlServerInstanceName");
                 Port = Int32.Parse(Common.GetDBProperty(ParentDatabase, "Port"));
                 DataDir = Common.GetDBProperty(ParentDatabase, Database + "_DataDir");
                 LogDir = Common.GetDBProperty(ParentDatabase, Database + "_LogDir");
@@ -697,7 +697,7 @@ namespace InstallerDB
 
                 string installedSourceFolderName = (this.Database == ParentDatabase) ? ParentDatabase : new DirectoryInfo(Directory.GetParent(CurrentDir).FullName).Name;
 
-                Directory.SetCurrentDirectory(CurrentDir.Replace(installedSourceFolderName, Database));
+                Directory.SetCurrentDirectory(Path.Combine(Directory.GetParent(CurrentDir).Parent.FullName, Directory.GetParent(CurrentDir).Name.Replace(installedSourceFolderName, Database), Path.GetFileName(CurrentDir)));
 
                 // With reference counting on, each uninstall removes one reference. Scripts run
                 // only when the count drops below 1, or always when counting is off.
@@ -907,12 +907,12 @@ namespace InstallerDB
                         // Otherwise the literal "value" is used, unless it names a public
                         // property, in which case that property's value replaces it. A variable
                         // name repeated within one script makes Dictionary.Add throw.
-                        object ValueSrr = value.Value;
-                        if (InstallerClass.GetProperty(value.Value) != null)
+                        object ValueSrr = value?.Value;
+                        if (value != null && InstallerClass.GetProperty(value.Value) != null)
                         {
                             ValueSrr = InstallerClass.GetProperty(value.Value).GetValue(this, null);
                         }
-                        if (var != null)
+                        if (ValueSrr != null)
                         {
                             args.variables.Add(name.Value, ValueSrr.ToString());
                         }
@@ -1114,11 +1114,12 @@ namespace InstallerDB
             }
             else
             {
-                // The logon token is closed here because EndImpersonation is not reached on this
-                // path.
+                // The logon token is closed and cleared here, so the caller's EndImpersonation does
+                // not close it again.
                 if (ImpersonatedUser.token != IntPtr.Zero)
                 {
                     Common.CloseHandle(ImpersonatedUser.token);
+                    ImpersonatedUser.token = IntPtr.Zero;
                 }
                 throw new Win32Exception(string.Format("Token duplication failed with error code: {0}", Marshal.GetLastWin32Error()));
             }
@@ -1188,10 +1189,7 @@ namespace InstallerDB
 
         private void EndImpersonation(bool Impersonate)
         {
-            // When impersonation is off, the handles are left as they are.
-            if (!Impersonate)
-            { return; }
-
+            // BeginImpersonation opens both handles whatever Impersonate says, so both are closed.
             if (ImpersonatedUser.token != IntPtr.Zero)
             {
                 Common.CloseHandle(ImpersonatedUser.token);

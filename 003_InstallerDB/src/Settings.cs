@@ -35,7 +35,8 @@ namespace InstallerDB
             ConfigFilePath = asm.Location + ".config";
 
             doc = new XmlDocument();
-            doc.Load(new XmlTextReader(ConfigFilePath));
+            using (var reader = new XmlTextReader(ConfigFilePath))
+                doc.Load(reader);
             settings = GetConfig(CategoryName);
         }
         #endregion
@@ -50,7 +51,7 @@ namespace InstallerDB
         }
         /// <summary>
         /// Returns the first element with the given name anywhere in the document, or null when
-        /// none exists or parsing fails.
+        /// none exists; a section that does not parse throws.
         /// </summary>
         private IDictionary GetConfig(string CategoryName)
         {
@@ -66,6 +67,7 @@ namespace InstallerDB
             }
             catch
             {
+                throw;
             }
             return null;
         }
