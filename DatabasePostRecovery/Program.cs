@@ -53,7 +53,7 @@ namespace DatabasePostRecovery
                 }
 
                 Logger.Instance.addLine(">> Post Recovery Database Process started. ");
-                Logger.Instance.addLine("Post Recovery Database = " + v_DatabaseName.ToString());
+                Logger.Instance.addLine("Post Recovery Database = " + v_DatabaseName);
 
                 // Each builder points a fixed catalog at the server given for it and uses Windows
                 // authentication. Building them opens no connection.
@@ -86,10 +86,10 @@ namespace DatabasePostRecovery
                 switch (v_DatabaseName)
                 {
                     case "LOCALCONTACT":
-                        Logger.Instance.addLine("Contact OLTP Database Details = " + v_Server_LC.ToString());
-                        Logger.Instance.addLine("Contact Database Details = " + v_Server_CC.ToString());
-                        Logger.Instance.addLine("QM Database Details = " + v_Server_CA.ToString());
-                        Logger.Instance.addLine("Data Warehouse Database Details = " + v_Server_DWH.ToString());
+                        Logger.Instance.addLine("Contact OLTP Database Details = " + v_Server_LC);
+                        Logger.Instance.addLine("Contact Database Details = " + v_Server_CC);
+                        Logger.Instance.addLine("QM Database Details = " + v_Server_CA);
+                        Logger.Instance.addLine("Data Warehouse Database Details = " + v_Server_DWH);
                         RecoverLocalContactDatabase(SLCSB, SCCSB, SCS, SDW);
                         break;
 
@@ -98,8 +98,8 @@ namespace DatabasePostRecovery
                         break;
 
                     case "CENTRALAPP":
-                        Logger.Instance.addLine("QM Database Details = " + v_Server_CA.ToString());
-                        Logger.Instance.addLine("Data Warehouse Database Details = " + v_Server_DWH.ToString());
+                        Logger.Instance.addLine("QM Database Details = " + v_Server_CA);
+                        Logger.Instance.addLine("Data Warehouse Database Details = " + v_Server_DWH);
                         RecoverCentralAppDatabase(SCS, SDW);
                         break;
 
@@ -108,7 +108,7 @@ namespace DatabasePostRecovery
                         break;
 
                     default:
-                        Logger.Instance.addLine("Post Recovery process is not defined for requested database: = " + v_DatabaseName.ToString());
+                        Logger.Instance.addLine("Post Recovery process is not defined for requested database: = " + v_DatabaseName);
                         
                         break;
                 }

@@ -13,7 +13,7 @@ namespace InstallerDB
             {
                 // Loads the assembly named by Logger_<architecture> and creates the client with a
                 // fixed client name and true.
-                object lc = Activator.CreateInstance(Assembly.Load(Settings.Instance["Logger_" + Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE")].ToString()).GetType("Syravex.SDK.Logger.LogClient"), LOGGER_CLIENT_NAME, true);
+                object lc = Activator.CreateInstance(Assembly.Load(Settings.Instance["Logger_" + Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE")]).GetType("Syravex.SDK.Logger.LogClient"), LOGGER_CLIENT_NAME, true);
                 print = (Print)Delegate.CreateDelegate(typeof(Print), lc, "Print");
                 printException = (PrintException)Delegate.CreateDelegate(typeof(PrintException), lc, "PrintException");
             }

@@ -9,7 +9,7 @@ namespace InstallerDB
 		{
 			// The assembly name comes from a setting keyed by processor architecture, e.g.
 			// SecuredContent_AMD64.
-			object sca = Activator.CreateInstance(Assembly.Load(Settings.Instance["SecuredContent_" + Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE")].ToString()).GetType("Syravex.SDK.SecuredContent.SecuredContentAccess"));
+			object sca = Activator.CreateInstance(Assembly.Load(Settings.Instance["SecuredContent_" + Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE")]).GetType("Syravex.SDK.SecuredContent.SecuredContentAccess"));
 			// Binding fails with ArgumentException if the loaded type has no instance method
 			// matching the delegate signature.
 			@get = (Get)Delegate.CreateDelegate(typeof(Get), sca, "Get");
