@@ -557,10 +557,7 @@ namespace InstallerDB
 
                 if (UseReferenceCounter)
                 {
-                    if (UseReferenceCounter)
-                    {
-                        ++ReferenceCounter;
-                    }
+                    ++ReferenceCounter;
                 }
 
                 // When Database differs from ParentDatabase, the name of the folder above
@@ -758,7 +755,6 @@ namespace InstallerDB
                             DirTraverser.Traverse(InstallDir, "*.tmp");
                             DirTraverser.Traverse(InstallDir, "FileManager.xml");
 
-                            var DelDirTraverser = new DirectoryTraverser(new DeleteDirectoryVisitor());
                             DirTraverser.Traverse(LoggerWrap.Instance.LogPath, "*.log");
 
                             bool isLocalhost = Dns.GetHostAddresses(ServerNameOnly)[0].ToString() == Dns.GetHostAddresses(Dns.GetHostName())[0].ToString();
@@ -1056,7 +1052,7 @@ namespace InstallerDB
                     ImpersonatedUser.token = IntPtr.Zero;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 using (LoginFormDialog frm = new LoginFormDialog())
                 {
@@ -1283,7 +1279,7 @@ namespace InstallerDB
             }
 
             // Getting all progress scripts records
-            Tasks = xmlMainElement.Descendants(NameSpace + CurrentActivity.ToString()).Descendants(NameSpace + "script").Select((XElement c) => { return c; });
+            Tasks = xmlMainElement.Descendants(NameSpace + CurrentActivity.ToString()).Descendants(NameSpace + "script");
 
             if (Tasks.Count() > 0)
             {
