@@ -891,26 +891,26 @@ namespace InstallerDB
                     // null, the "default" attribute is used instead.
                     if ((InstallerClass.GetProperty(name.Value) != null) && (value == null))
                     {
-                        object ValueSrr = InstallerClass.GetProperty(name.Value).GetValue(this, null);
-                        if (ValueSrr == null)
+                        object variableValue = InstallerClass.GetProperty(name.Value).GetValue(this, null);
+                        if (variableValue == null)
                         {
-                            ValueSrr = var.Attribute("default").Value;
+                            variableValue = var.Attribute("default").Value;
                         }
-                        args.variables.Add(name.Value, ValueSrr.ToString());
+                        args.variables.Add(name.Value, variableValue.ToString());
                     }
                     else
                     {
                         // Otherwise the literal "value" is used, unless it names a public
                         // property, in which case that property's value replaces it. A variable
                         // name repeated within one script makes Dictionary.Add throw.
-                        object ValueSrr = value?.Value;
+                        object variableValue = value?.Value;
                         if (value != null && InstallerClass.GetProperty(value.Value) != null)
                         {
-                            ValueSrr = InstallerClass.GetProperty(value.Value).GetValue(this, null);
+                            variableValue = InstallerClass.GetProperty(value.Value).GetValue(this, null);
                         }
-                        if (ValueSrr != null)
+                        if (variableValue != null)
                         {
-                            args.variables.Add(name.Value, ValueSrr.ToString());
+                            args.variables.Add(name.Value, variableValue.ToString());
                         }
                         else
                         {
@@ -1237,13 +1237,13 @@ namespace InstallerDB
             const string version = "version";
 
             XAttribute verAttr = xmlMainElement.Attribute(version);
-            string target_version = null;
             string current_version = null;
+            string previous_version = null;
 
             // defines current version of the target product
             if (verAttr != null && !String.IsNullOrEmpty(verAttr.Value))
             {
-                if ((target_version = Common.GetVersion(SqlServerInstanceName, Port, verAttr.Value)) != null)
+                if ((current_version = Common.GetVersion(SqlServerInstanceName, Port, verAttr.Value)) != null)
                 {
                     if (CurrentActivity != Activity.Setup_Uninstall)
                     {
@@ -1253,11 +1253,11 @@ namespace InstallerDB
                             // passed in wins. For example, a detected "2.0.0.0100" with
                             // MIN_VERSION "2.3.0.0000" gives "2.0.0.0100", so scripts above the
                             // real database version are never skipped.
-                            MinRangeVersion = CurrentDBVersion = (Common.Compare(target_version, MinRangeVersion) < 0) ? target_version : MinRangeVersion;
+                            MinRangeVersion = CurrentDBVersion = (Common.Compare(current_version, MinRangeVersion) < 0) ? current_version : MinRangeVersion;
                         }
                         else
                         {
-                            MinRangeVersion = CurrentDBVersion = target_version;
+                            MinRangeVersion = CurrentDBVersion = current_version;
                         }
                     }
                 }
@@ -1301,7 +1301,7 @@ namespace InstallerDB
                 case Activity.Setup_Uninstall:
                     LoggerWrap.InformationalMsg("Running in  U N I N S T A L L  mode");
 
-                    if (target_version == null)
+                    if (current_version == null)
                     {
                         throw new ArgumentNullException(
                             version
@@ -1312,17 +1312,17 @@ namespace InstallerDB
 
                     // During uninstall the upper bound is the version now in the database. The
                     // lower bound comes from the "previous_version" query below.
-                    MaxRangeVersion = target_version;
+                    MaxRangeVersion = current_version;
                     // Getting previous  routine version
-                    XAttribute prev_version = xmlMainElement.Attribute("previous_version");
+                    XAttribute prevVerAttr = xmlMainElement.Attribute("previous_version");
 
-                    if (prev_version != null && !String.IsNullOrEmpty(prev_version.Value))
+                    if (prevVerAttr != null && !String.IsNullOrEmpty(prevVerAttr.Value))
                     {
-                        if ((current_version = Common.GetVersion(SqlServerInstanceName, Port, prev_version.Value)) != null)
+                        if ((previous_version = Common.GetVersion(SqlServerInstanceName, Port, prevVerAttr.Value)) != null)
                         {
                             // The version returned by the previous-version query becomes the lower
                             // bound, so only scripts above it are undone.
-                            MinRangeVersion = CurrentDBVersion = current_version;
+                            MinRangeVersion = CurrentDBVersion = previous_version;
                         }
                         else
                         {
@@ -1351,14 +1351,14 @@ namespace InstallerDB
                     {
                         // A DOWNGRADE_VERSION lower than the current database version is refused.
                         // An equal version falls through and runs the normal range.
-                        if (Common.Compare(this.DowngradeVersion, target_version) < 0)
+                        if (Common.Compare(this.DowngradeVersion, current_version) < 0)
                         {
-                            throw new ArgumentException(String.Format("Current version of the {0} database is \"{1}\" which is greater than patch version \"{2}\".", this.Database, target_version, this.DowngradeVersion)
+                            throw new ArgumentException(String.Format("Current version of the {0} database is \"{1}\" which is greater than patch version \"{2}\".", this.Database, current_version, this.DowngradeVersion)
                                 , "DOWNGRADE_VERSION");
                         }
-                        else if (Common.Compare(this.DowngradeVersion, target_version) > 0)
+                        else if (Common.Compare(this.DowngradeVersion, current_version) > 0)
                         {
-                            LoggerWrap.NoncriticalMsg("Current version of the {0} database is \"{1}\" which is less than patch version \"{2}\".", this.Database, target_version, this.DowngradeVersion);
+                            LoggerWrap.NoncriticalMsg("Current version of the {0} database is \"{1}\" which is less than patch version \"{2}\".", this.Database, current_version, this.DowngradeVersion);
 
                             // Returning false leaves the caller's count at zero, so no script runs
                             // when the target version is above the database version.
